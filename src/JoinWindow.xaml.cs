@@ -345,7 +345,7 @@ public partial class JoinWindow : Window
     /// These are the failures expected from Steam, the query, the file system and process start,
     /// which the player can act on.
     /// </summary>
-    private static bool IsJoinError(Exception error) => error is TimeoutException or IOException or InvalidDataException
+    internal static bool IsJoinError(Exception error) => error is TimeoutException or IOException or InvalidDataException
         or InvalidOperationException or DllNotFoundException or BadImageFormatException or UnauthorizedAccessException
         or Win32Exception;
 

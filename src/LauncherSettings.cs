@@ -31,15 +31,15 @@ public sealed record LauncherSettings(
     public LauncherSettings Normalized()
     {
         // Cleaning happens before the length cap, so the limits of 64 and 256 apply to the cleaned
-        // text. Cutting by UTF-16 length can split a surrogate pair.
+        // text. A cut that would split a surrogate pair stops before the pair instead.
         string name = DayzQuery.Clean(PlayerName);
         string extra = DayzQuery.Clean(ExtraArgs);
         // A null DiscordAppId is treated as empty. Only the first 24 ASCII digits are kept.
         return this with
         {
-            PlayerName = name.Length <= 64 ? name : name[..64],
+            PlayerName = name.Length <= 64 ? name : name[..(char.IsHighSurrogate(name[63]) ? 63 : 64)],
             DiscordAppId = new string((DiscordAppId ?? "").Where(char.IsAsciiDigit).Take(24).ToArray()),
-            ExtraArgs = extra.Length <= 256 ? extra : extra[..256],
+            ExtraArgs = extra.Length <= 256 ? extra : extra[..(char.IsHighSurrogate(extra[255]) ? 255 : 256)],
         };
     }
 }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -179,6 +180,33 @@ sealed class SteamNative : IDisposable
         return handle == 0 ? null : GCHandle.FromIntPtr(handle).Target as DiscoveryState;
     }
 
+    /// <summary>
+    /// Called from native code for each server that answered: the item is read back from Steam
+    /// and kept by address. An error is kept for the caller, since nothing may escape.
+    /// </summary>
+    [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
+    static unsafe void ServerResponded(nint self, nint request, int index)
+    {
+        DiscoveryState? state = null;
+        try
+        {
+            state = State(self);
+            if (state is null) return;
+            var item = (GameServerItem*)state.Read(state.Interface, request, index);
+            if (item == null) return;
+            var ip = item->Ip;
+            var address = new ServerAddress($"{ip >> 24}.{(ip >> 16) & 255}.{(ip >> 8) & 255}.{ip & 255}", item->ConnectionPort, item->QueryPort);
+            var server = new ServerInfo(address, Text(item->Name, 64), Text(item->Map, 32), item->Players, item->Capacity,
+                item->Ping, "", Text(item->Tags, 128), item->Password != 0, item->Responded != 0).Normalized();
+            state.Servers[address.Key] = server;
+            state.Pending.Add(server);
+        }
+        catch (Exception error)
+        {
+            if (state != null) state.ServerError ??= error;
+        }
+    }
+
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
     static void ServerFailed(nint self, nint request, int index)
     {
@@ -202,6 +230,61 @@ sealed class SteamNative : IDisposable
     }
 
     internal sealed record DiscoveryResult(ServerInfo[] Servers, bool Completed);
+
+    /// <summary>
+    /// Asks Steam for DayZ's internet server list through a response object whose first slot is
+    /// the callback table and whose second is the state's handle. Callbacks are pumped until the
+    /// list completes, the time limit passes or the caller cancels; the request is always
+    /// released.
+    /// </summary>
+    public unsafe DiscoveryResult DiscoverServers(IProgress<ServerInfo[]> progress, CancellationToken cancellationToken)
+    {
+        var servers = Interface("SteamAPI_SteamMatchmakingServers_v", 2);
+        var request = Resolve<RequestServers>(Matchmaking + "RequestInternetServerList");
+        var release = Resolve<ServerRequestAction>(Matchmaking + "ReleaseRequest");
+        var cancel = Resolve<ServerRequestAction>(Matchmaking + "CancelQuery");
+        var pump = Resolve<VoidCall>("SteamAPI_RunCallbacks");
+        var state = new DiscoveryState(servers, Resolve<GetServerDetails>(Matchmaking + "GetServerDetails"));
+        var handle = GCHandle.Alloc(state);
+        var table = (nint*)NativeMemory.Alloc(3, (nuint)nint.Size);
+        var response = (nint*)NativeMemory.Alloc(2, (nuint)nint.Size);
+        nint query = 0;
+        var completed = false;
+        try
+        {
+            table[0] = (nint)(delegate* unmanaged[Cdecl]<nint, nint, int, void>)&ServerResponded;
+            table[1] = (nint)(delegate* unmanaged[Cdecl]<nint, nint, int, void>)&ServerFailed;
+            table[2] = (nint)(delegate* unmanaged[Cdecl]<nint, nint, int, void>)&ServerComplete;
+            response[0] = (nint)table;
+            response[1] = GCHandle.ToIntPtr(handle);
+            query = request(servers, SteamInstallation.AppId, 0, 0, (nint)response);
+            if (query == 0) throw new InvalidOperationException("Steam could not start the server list request.");
+            var started = Stopwatch.StartNew();
+            while (!cancellationToken.IsCancellationRequested && started.Elapsed < TimeSpan.FromMinutes(2))
+            {
+                pump();
+                if (state.ServerError != null) break;
+                if (state.Pending.Count > 0)
+                {
+                    progress.Report(state.Pending.ToArray());
+                    state.Pending.Clear();
+                }
+                if (completed = state.ResponseCodes.ContainsKey(query)) break;
+                cancellationToken.WaitHandle.WaitOne(50);
+            }
+            if (!completed) cancel(servers, query);
+        }
+        finally
+        {
+            if (query != 0) release(servers, query);
+            NativeMemory.Free(response);
+            NativeMemory.Free(table);
+            handle.Free();
+        }
+        if (state.ServerError != null) ExceptionDispatchInfo.Throw(state.ServerError);
+        cancellationToken.ThrowIfCancellationRequested();
+        return new DiscoveryResult(state.Servers.Values.ToArray(), completed);
+    }
 
     /// <summary>
     /// Decodes up to limit bytes, stopping at the first zero. With no zero the whole buffer is
