@@ -269,7 +269,8 @@ sealed class SteamNative : IDisposable
                     progress.Report(state.Pending.ToArray());
                     state.Pending.Clear();
                 }
-                if (completed = state.ResponseCodes.ContainsKey(query)) break;
+                completed = state.ResponseCodes.ContainsKey(query);
+                if (completed) break;
                 cancellationToken.WaitHandle.WaitOne(50);
             }
             if (!completed) cancel(servers, query);
