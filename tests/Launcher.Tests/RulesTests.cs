@@ -41,7 +41,10 @@ public class RulesTests
         var huge = new string('x', 1024 * 1024);
         storage.SaveCatalog(Enumerable.Range(0, 17).Select(i => Server($"203.0.113.{i}", name: huge)), now, CancellationToken.None);
         Assert.Equal(saved, File.ReadAllText(catalog));
-        Assert.Equal(["catalog.json", "favorites.json", "history.json"], Directory.GetFiles(folder).Select(Path.GetFileName).Order());
+        Assert.Equal(LauncherSettings.Default, storage.LoadSettings());
+        storage.SaveSettings(new LauncherSettings(" Survivor\t", Windowed: true, WindowWidth: 1200, WindowLeft: -8, WindowMaximized: true));
+        Assert.Equal(new LauncherSettings("Survivor", Windowed: true, WindowWidth: 1200, WindowLeft: -8, WindowMaximized: true), storage.LoadSettings());
+        Assert.Equal(["catalog.json", "favorites.json", "history.json", "settings.json"], Directory.GetFiles(folder).Select(Path.GetFileName).Order());
         Directory.Delete(folder, recursive: true);
     }
 
