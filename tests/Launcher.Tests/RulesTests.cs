@@ -157,7 +157,8 @@ public class RulesTests
         try
         {
             var path = ErrorLog.Write(new InvalidOperationException("first"));
-            Assert.Equal(Path.Combine(home, "BLACKOUT", "Launcher", "launcher-errors.log"), path);
+            Assert.Equal(Path.Combine(LauncherStorage.DefaultPath, "launcher-errors.log"), path);
+            Assert.StartsWith(home + Path.DirectorySeparatorChar, path);
             ErrorLog.Write(new TimeoutException("second"));
             var log = File.ReadAllText(path!);
             Assert.True(log.IndexOf("first", StringComparison.Ordinal) < log.IndexOf("second", StringComparison.Ordinal));
