@@ -351,6 +351,8 @@ internal sealed class DiscordPresence : IDisposable
             return;
 
         _disposed = true;
+        // Waits for a send or clear that holds the gate, so the pipe and gate are not closed under it.
+        _gate.Wait();
         ClosePipe();
         _gate.Dispose();
     }

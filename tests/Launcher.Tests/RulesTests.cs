@@ -146,6 +146,20 @@ public class RulesTests
         Assert.False(presence.ObserveGame(DayzProcessState.NotRunning));
         Assert.Equal("In Server Browser | 1,234 servers online", await ReadActivity(discord));
         Assert.False(presence.ObserveGame(DayzProcessState.Running));
+
+        // Shutting down while a send waits on Discord closes the pipe once that send is done.
+        discord.Dispose();
+        using var slow = new NamedPipeServerStream("discord-ipc-0", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        presence.Configure(true, "76543210987654321");
+        await slow.WaitForConnectionAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        await ReadFrame(slow);
+        var closing = new Thread(presence.Dispose);
+        closing.Start();
+        closing.Join(100);
+        await slow.WriteAsync(DiscordPresence.EncodeFrame(1, """{"evt":"READY"}"""));
+        Assert.Equal("In Server Browser | 1,234 servers online", await ReadActivity(slow));
+        Assert.Equal(2u, (await ReadFrame(slow).WaitAsync(TimeSpan.FromSeconds(5))).Opcode);
+        closing.Join();
     }
 
     [Fact]
