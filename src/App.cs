@@ -61,7 +61,7 @@ internal static class ErrorLog
             File.AppendAllText(path, $"[{DateTimeOffset.Now:O}] {error}{Environment.NewLine}{Environment.NewLine}");
             return path;
         }
-        catch (Exception error2) when (error2 is IOException or UnauthorizedAccessException)
+        catch (Exception fileError) when (fileError is IOException or UnauthorizedAccessException)
         {
             // Only file errors are swallowed here; null tells the caller to leave the file path
             // out of its message.
