@@ -400,8 +400,8 @@ sealed class SteamNative : IDisposable
             {
                 var folder = stackalloc byte[4096];
                 if (_info(_workshop, mod.Id, out _, folder, 4096, out _) != 0 &&
-                    RawUtf8(folder, 4096) is var id && SteamInstallation.IsSafeModPath(id) && Directory.Exists(id))
-                    return new(mod, id, 0, 0);
+                    RawUtf8(folder, 4096) is var path && SteamInstallation.IsSafeModPath(path) && Directory.Exists(path))
+                    return new(mod, path, 0, 0);
             }
             return _progress(_workshop, mod.Id, out var downloaded, out var total) == 0
                 ? new(mod, null, 0, 0) : new(mod, null, downloaded, total);
