@@ -143,7 +143,7 @@ internal static class JoinPreflight
             // and consumer app id match the expected values.
             if (ids.Contains(id) && size > 0 &&
                 ReadUInt(item, "result") == 1 &&
-                ReadUInt(item, "consumer_app_id") == 221100)
+                ReadUInt(item, "consumer_app_id") == SteamInstallation.AppId)
                 sizes[id] = size;
         }
         return sizes;
