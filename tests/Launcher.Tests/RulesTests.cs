@@ -6,6 +6,7 @@ using Blackout.Launcher.Services;
 
 namespace Blackout.Launcher.Tests;
 
+[Collection("Processes")]
 public class RulesTests
 {
     private static ServerInfo Server(string host, int port = 2302, string name = "Hive", string map = "chernarusplus", string tags = "") =>
@@ -152,10 +153,10 @@ public class RulesTests
         using var slow = new NamedPipeServerStream("discord-ipc-0", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         presence.Configure(true, "76543210987654321");
         await slow.WaitForConnectionAsync().WaitAsync(TimeSpan.FromSeconds(10));
-        await ReadFrame(slow);
         var closing = new Thread(presence.Dispose);
         closing.Start();
-        closing.Join(100);
+        SpinWait.SpinUntil(() => (closing.ThreadState & (ThreadState.WaitSleepJoin | ThreadState.Stopped)) != 0);
+        await ReadFrame(slow);
         await slow.WriteAsync(DiscordPresence.EncodeFrame(1, """{"evt":"READY"}"""));
         Assert.Equal("In Server Browser | 1,234 servers online", await ReadActivity(slow));
         Assert.Equal(2u, (await ReadFrame(slow).WaitAsync(TimeSpan.FromSeconds(5))).Opcode);
