@@ -37,9 +37,9 @@ public sealed record LauncherSettings(
         // A null DiscordAppId is treated as empty. Only the first 24 ASCII digits are kept.
         return this with
         {
-            PlayerName = name.Length <= 64 ? name : name[..(char.IsHighSurrogate(name[63]) ? 63 : 64)],
+            PlayerName = DayzQuery.Truncate(name, 64),
             DiscordAppId = new string((DiscordAppId ?? "").Where(char.IsAsciiDigit).Take(24).ToArray()),
-            ExtraArgs = extra.Length <= 256 ? extra : extra[..(char.IsHighSurrogate(extra[255]) ? 255 : 256)],
+            ExtraArgs = DayzQuery.Truncate(extra, 256),
         };
     }
 }

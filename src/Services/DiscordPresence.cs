@@ -83,8 +83,7 @@ internal sealed class DiscordPresence : IDisposable
         string details = "Playing on " + DayzQuery.Clean(server.Name);
         // Server names are capped at 120 characters so a long name cannot crowd out the rest of
         // the status; the cut never splits a surrogate pair.
-        if (details.Length > 120)
-            details = details[..(char.IsHighSurrogate(details[119]) ? 119 : 120)];
+        details = DayzQuery.Truncate(details, 120);
 
         string state = server.MapLabel + " · " + server.PerspectiveLabel;
         Push(details, state, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
